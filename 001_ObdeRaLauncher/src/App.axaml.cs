@@ -10,7 +10,7 @@ using ObdeRa.Launcher.ViewModels;
 
 namespace ObdeRa.Launcher;
 
-public class App : Application
+public partial class App : Application
 {
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 

@@ -19,6 +19,33 @@ public partial class MainWindow : Window
     private static readonly FuncTemplate<Panel?> SpacedItemsPanel =
         new(() => new StackPanel { Spacing = 7 });
 
+    /// <summary>The clipboard's picture formats, by the names each platform gives them.</summary>
+    private static readonly string[] PictureFormats = ["image/png", "PNG", "public.png", "image/jpeg", "public.jpeg"];
+
+    /// <summary>A picked or pasted picture file into the report; one that cannot be read is refused with a note.</summary>
+    private async Task AddPictureFile(IStorageFile file)
+    {
+        byte[] bytes;
+        try
+        {
+            await using var stream = await file.OpenReadAsync();
+            if (stream.CanSeek && stream.Length > ReportPictures.MaxInputBytes)
+            {
+                _vm.PictureRefused("That picture is too large to attach.");
+                return;
+            }
+            using var copy = new System.IO.MemoryStream();
+            await stream.CopyToAsync(copy);
+            bytes = copy.ToArray();
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            _vm.PictureRefused("That file could not be read.");
+            return;
+        }
+        await _vm.AddPicture(bytes, file.Name);
+    }
+
     /// <summary>Ctrl+V in the report sheet: add a clipboard picture, or — if there is none —
     /// let the focused text box paste its text.</summary>
     private async Task TryPastePicture(TextBox? focused)

@@ -3,7 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using ObdeRa.Launcher.Services;
+using Avalonia.Media.Imaging;
 using ObdeRa.Launcher.ViewModels;
 
 public partial class MainWindow : Window
@@ -13,9 +13,36 @@ public partial class MainWindow : Window
     private double _startWidth;
     private double _startHeight;
 
+    private readonly MainViewModel _vm = null!;
+
     public MainWindow()
     {
         InitializeComponent();
+    }
+
+    public MainWindow(MainViewModel vm, LauncherConfig cfg) : this()
+    {
+        _vm = vm;
+        DataContext = vm;
+        Opened += (_, _) =>
+        {
+            _ = vm.StartAsync();
+            if (!string.IsNullOrWhiteSpace(cfg.DevScript))
+            {
+                _ = DevScript.Run(this, vm, cfg.DevScript);
+            }
+        };
+        Activated += (_, _) => vm.WindowActivated();
+        Deactivated += (_, _) => vm.WindowDeactivated();
+    }
+
+    /// <summary>The window as it looks now, saved as a PNG.</summary>
+    public void Capture(string path)
+    {
+        using var bitmap = new RenderTargetBitmap(new PixelSize(
+            Math.Max(1, (int)Math.Ceiling(Bounds.Width)), Math.Max(1, (int)Math.Ceiling(Bounds.Height))));
+        bitmap.Render(this);
+        bitmap.Save(path);
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)

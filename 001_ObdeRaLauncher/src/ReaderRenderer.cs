@@ -39,7 +39,7 @@ public static class ReaderRenderer
         {
             Control item = line.Kind switch
             {
-                LineKind.Item => Item(line, openLink),
+                LineKind.ListItem => Item(line, openLink),
                 LineKind.Rule => Rule(),
                 _ => Text(line, openLink)
             };
@@ -80,11 +80,11 @@ public static class ReaderRenderer
         // their quoted state matches. After a heading the gap is 8, after a rule 22, otherwise 14.
         double v = line.Kind switch
         {
-            LineKind.Heading1 => 30,
-            LineKind.Heading2 => 22,
+            LineKind.Heading => 30,
+            LineKind.SubHeading => 22,
             LineKind.Rule => 22,
-            LineKind.Item when before.Kind == LineKind.Item && before.Quoted == line.Quoted => 7,
-            _ => before.Kind is LineKind.Heading1 or LineKind.Heading2 ? 8
+            LineKind.ListItem when before.Kind == LineKind.ListItem && before.Quoted == line.Quoted => 7,
+            _ => before.Kind is LineKind.Heading or LineKind.SubHeading ? 8
                  : before.Kind == LineKind.Rule ? 22 : 14
         };
         return new Thickness(0, v, 0, 0);
@@ -95,10 +95,10 @@ public static class ReaderRenderer
         var tb = new TextBlock { TextWrapping = TextWrapping.Wrap };
         switch (line.Kind)
         {
-            case LineKind.Heading1:
+            case LineKind.Heading:
                 tb.FontSize = 29; tb.LineHeight = 34; tb.Foreground = Bone;
                 break;
-            case LineKind.Heading2:
+            case LineKind.SubHeading:
                 tb.FontSize = 22.5; tb.LineHeight = 28; tb.Foreground = GoldLight;
                 break;
             default:

@@ -4,6 +4,9 @@ using System.Text.Json.Serialization;
 
 namespace ObdeRa.Launcher.Core;
 
+/// <summary>How far a launcher update has got: files and bytes to fetch, and bytes fetched.</summary>
+public sealed record LauncherProgress(int Files, long Bytes, long Done);
+
 /// <summary>Updates a bundle by copying the files whose bytes are already on disk and fetching the
 /// rest from the channel. The manifest stays the authority.</summary>
 public static class BundleDelta

@@ -1,5 +1,8 @@
 namespace ObdeRa.Launcher.Core;
 
+/// <summary>The answers to the crash question.</summary>
+public enum CrashChoice { SendThisTime, DontSend, AlwaysSendFromNow }
+
 /// <summary>What a crash report is allowed to do on its own. The question asked
 /// before each one can be switched off for good from settings.</summary>
 public static class CrashPolicy
@@ -16,9 +19,9 @@ public static class CrashPolicy
     /// to send.</summary>
     public static bool Apply(LauncherSettings s, CrashChoice choice)
     {
-        // Only AlwaysSend is persisted. DontSend stores nothing, so the question comes back on the
+        // Only AlwaysSendFromNow is persisted. DontSend stores nothing, so the question comes back on the
         // next crash. Every choice except DontSend sends.
-        if (choice == CrashChoice.AlwaysSend) s.CrashReports = Always;
+        if (choice == CrashChoice.AlwaysSendFromNow) s.CrashReports = Always;
         return choice != CrashChoice.DontSend;
     }
 }

@@ -107,7 +107,7 @@ public sealed class Installer {
     /// is the incremental update mode.
     /// </summary>
     public static async Task<InstallPlan> PlanAsync(
-        PlatformBuild build, string version, string channel, string installDir, bool deep, CancellationToken ct) {
+        PlatformBuild build, string version, string channel, string installDir, bool deep, CancellationToken ct = default) {
         var previous = ReadState(installDir);
         var plan = new InstallPlan { Build = build, Version = version, Channel = channel, InstallDir = installDir, Previous = previous };
 

@@ -10,6 +10,9 @@ public sealed class Downloader(HttpClient http, RateLimiter? limiter = null)
     private readonly RateLimiter _limiter = limiter ?? new RateLimiter();
     private const int Buffer = 64 * 1024;
 
+    /// <summary>How many times one file is tried before its download fails.</summary>
+    public const int MaxAttempts = 4;
+
     /// <summary>
     /// Downloads into <paramref name="partPath"/>, resuming after a restart. When the file is already
     /// <paramref name="size"/>, nothing is transferred — the hash is checked. When a <paramref name="partPath"/> larger

@@ -12,6 +12,9 @@ namespace ObdeRa.Launcher.Core
     /// </summary>
     public sealed record UpcomingBuild(string Version, DateTimeOffset LiveAt, IReadOnlyDictionary<string, PlatformBuild> Platforms);
 
+    /// <summary>What a fetched manifest turned out to be.</summary>
+    public enum ManifestKind { Invalid, ComingSoon, Live }
+
     public sealed record ManifestResult(ManifestKind Kind, GameManifest Manifest = null, string Problem = null)
     {
         public static ManifestResult Bad(string why) => new ManifestResult(ManifestKind.Invalid, null, why);

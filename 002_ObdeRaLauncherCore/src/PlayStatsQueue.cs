@@ -3,6 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace ObdeRa.Launcher.Core;
 
+/// <summary>What became of one play report sent to the site.</summary>
+public enum StatsSend { Sent, Rejected, Later }
+
 /// <summary>
 /// Offline-tolerant outbox for play reports: each genuine exit is persisted the
 /// instant it is taken, then delivered — now, or at the next launch once the

@@ -2,6 +2,9 @@ namespace ObdeRa.Launcher.Core;
 
 public sealed record PreloadProgress(long Done, long Total);
 
+/// <summary>How a pre-download ended.</summary>
+public enum PreloadOutcome { Ready, NotEnoughSpace }
+
 /// What the next build needs that the current install lacks (`Wanted`), and which of those are
 /// not yet in the store (`Missing`).
 public sealed record PreloadPlan(

@@ -1,5 +1,8 @@
 namespace ObdeRa.Launcher.Core;
 
+/// <summary>What a reader line is drawn as.</summary>
+public enum LineKind { Heading, SubHeading, Paragraph, ListItem, Rule }
+
 /// <summary>
 /// Indent is quote depth.
 /// </summary>

@@ -2,9 +2,6 @@ using System.IO.Compression;
 
 namespace ObdeRa.Launcher.Core;
 
-/// <summary>One attached file: its name and bytes.</summary>
-public record ReportFile(string Name, byte[] Data, bool Text);
-
 /// <summary>Packs reports into an archive, and keeps the archive under a
 /// size limit.</summary>
 public static class ReportBundle

@@ -3,10 +3,6 @@ using SkiaSharp;
 
 namespace ObdeRa.Launcher.Core;
 
-/// <summary>A downscaled, re-encoded bug-report picture.</summary>
-public sealed record ReportPicture(string FileName, byte[] Data, string ContentType,
-    int Width, int Height);
-
 /// <summary>
 /// Bounded ingestion for attached screenshots. Every image is decoded and
 /// downscaled by us (SkiaSharp) and re-encoded as PNG (alpha) or JPEG —

@@ -61,6 +61,9 @@ namespace ObdeRa.Launcher.Core
         }
     }
 
+    /// <summary>What the manifest lets this launcher do.</summary>
+    public enum LauncherOutcome { LauncherRequired, NoBuilds, PlatformMissing, Ready }
+
     public sealed record LauncherDecision(LauncherOutcome Outcome, LauncherRelease Stage, bool StageRequired)
     {
         public static LauncherDecision For(GameManifest m, string current, string platform, bool canSelfUpdate)

@@ -693,16 +693,16 @@ public sealed partial class MainViewModel : Observable
 
         switch (decision.Outcome)
         {
-            case LauncherOutcome.NoBuildYet:
+            case LauncherOutcome.NoBuilds:
                 ShowComingSoon();
                 return;
-            case LauncherOutcome.NeedsNewerLauncher:
+            case LauncherOutcome.LauncherRequired:
                 Title = "This launcher needs an update";
                 Detail = $"Version {manifest.Version} needs launcher {manifest.MinLauncher} or newer. " +
                          $"You have {SelfUpdate.CurrentVersion}.";
                 Phase = Phase.LauncherUpdate;
                 return;
-            case LauncherOutcome.WrongPlatform:
+            case LauncherOutcome.PlatformMissing:
                 Title = OperatingSystem.IsMacOS()
                     ? "Not yet available on Mac" : "Not yet available on this computer";
                 // Platform keys become readable names: a key starting "windows" is Windows, one

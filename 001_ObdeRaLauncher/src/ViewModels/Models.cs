@@ -58,3 +58,16 @@ public sealed class SpeedChoice : Observable
     private bool _isOn;
     public bool IsOn { get => _isOn; set => Set(ref _isOn, value); }
 }
+
+/// <summary>Where the launcher stands; the main button, the label and the texts follow it.</summary>
+public enum Phase
+{
+    Loading, ComingSoon, NotOnPlatform, SignedOut, SigningIn, Install, Downloading, Paused,
+    UpdateAvailable, Play, Playing, LauncherUpdate, Error,
+}
+
+/// <summary>The page under the overlays.</summary>
+public enum View { Home, List, Reader }
+
+/// <summary>Where the report overlay stands.</summary>
+public enum ReportStage { Form, NeedSignIn, Sending, Sent, Failed }

@@ -43,9 +43,9 @@ public sealed class NewsCard : Observable
     public Bitmap? Large { get => _large ?? _image; private set => Set(ref _large, value); }
 
     public static Bitmap Local(string name)
-        => new(AssetLoader.Open(new Uri($"avares://ObmeVan/Assets/Art/{name}")));
+        => new(AssetLoader.Open(new Uri($"avares://ObdeRaLauncher/Assets/Art/{name}")));
 
-    public async Task LoadLargeAsync(HttpClient http, Uri origin, string cacheDir, CancellationToken ct)
+    public async Task LoadLargeAsync(HttpClient http, Uri origin, string cacheDir, CancellationToken ct = default)
     {
         if (_large is not null) return;
         // A null _bytes after the fetch means there is no post image or the fetch failed.
@@ -61,7 +61,7 @@ public sealed class NewsCard : Observable
         Dispatcher.UIThread.Post(() => Large = big);
     }
 
-    public async Task LoadImageAsync(HttpClient http, Uri origin, string cacheDir, CancellationToken ct)
+    public async Task LoadImageAsync(HttpClient http, Uri origin, string cacheDir, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(Item.Image) || _bytes is not null) return;
         try
