@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     private static Control BuildPictureChip()
     {
         var image = new Image { Stretch = Stretch.UniformToFill };
-        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        image.Bind(Image.SourceProperty, new Binding("Thumb"));
 
         // ClipToBounds crops the UniformToFill image to the frame instead of letting it spill out.
         var frame = new Border
