@@ -53,10 +53,14 @@ if [ -z "${DISPLAY:-}" ]; then
     display=(xvfb-run -a)
 fi
 
+# A published launcher in the scratch folder (stubs/launcher-release.sh) runs as its own program.
+launcher=(dotnet "$dll")
+[ -x "$scratch/launcher/ObdeRaLauncher" ] && launcher=("$scratch/launcher/ObdeRaLauncher")
+
 status=0
 env OBDERA_DEV_PUBKEY="$pubkey" OBDERA_DEV_BROWSER=fetch \
     XDG_DATA_HOME="$scratch/data" XDG_CONFIG_HOME="$scratch/config" \
-    "${display[@]}" dotnet "$dll" --api "$origin" "$@" || status=$?
+    "${display[@]}" "${launcher[@]}" --api "$origin" "$@" || status=$?
 
 echo "Scratch folder: $scratch"
 echo "What the site received: $scratch/site-data/received/"

@@ -55,7 +55,7 @@ public static class NewsBlocks
                 case "heading":
                     var spans = Spans(block);
                     if (spans.Count == 0) continue;
-                    var level = block.TryGetProperty("level", out var lv) && lv.TryGetInt32(out var l) ? l : 2;
+                    var level = block.TryGetProperty("level", out var lv) && lv.ValueKind == JsonValueKind.Number && lv.TryGetInt32(out var l) ? l : 2;
                     // Only levels 2 and 3 exist: 1 becomes 2, 6 becomes 3, and a missing or
                     // non-integer level defaults to 2.
                     output.Add(new HeadingBlock(Math.Clamp(level, 2, 3), spans));

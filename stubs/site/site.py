@@ -361,6 +361,12 @@ def page(path, origin):
 class Handler(BaseHTTPRequestHandler):
     server_version = "ObdeRaStandIn/1"
 
+    def end_headers(self):
+        # One request a connection, said outright: an HTTP/1.0 answer alone does not stop a client
+        # from sending its next request down a connection this side is closing.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def do_GET(self):
         self.handle_safely(self.get)
 

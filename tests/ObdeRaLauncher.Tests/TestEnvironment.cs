@@ -12,6 +12,9 @@ internal static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        // Sign-in runs the way it does here: the launcher asks for the site's approval page itself.
+        Environment.SetEnvironmentVariable("OBDERA_DEV_BROWSER", "fetch");
+        Environment.SetEnvironmentVariable("OBDERA_GAME_SECONDS", "1");
     }
 
     /// <summary>A fresh empty folder for one test.</summary>
