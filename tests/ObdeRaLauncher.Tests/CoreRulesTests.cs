@@ -100,3 +100,64 @@ public class CoreRulesTests
         }
     }
 }
+
+/// <summary>The smaller rules the pages rest on: when to look again, the speed limit, the perf line, the site's status.</summary>
+public class CoreTimingAndStatusTests
+{
+    [Fact]
+    public void FocusLooksAgainOnlyTwentySecondsAfterTheLastLook()
+    {
+        long now = 0;
+        var schedule = new RefreshSchedule(() => now);
+        Assert.True(schedule.OnFocus());
+        now = 19_999;
+        Assert.False(schedule.OnFocus());
+        now = 20_000;
+        Assert.True(schedule.OnFocus());
+        now = 30_000;
+        schedule.Mark();
+        now = 45_000;
+        Assert.False(schedule.OnFocus());
+    }
+
+    [Fact]
+    public async Task TheSpeedLimitMakesALargeTakeWaitAndZeroMeansNoLimit()
+    {
+        var limiter = new RateLimiter { BytesPerSecond = 1000 };
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        await limiter.TakeAsync(1500, default);
+        Assert.InRange(clock.ElapsedMilliseconds, 400, 3000);
+
+        limiter.BytesPerSecond = 0;
+        clock.Restart();
+        await limiter.TakeAsync(10_000_000, default);
+        Assert.True(clock.ElapsedMilliseconds < 200);
+    }
+
+    [Fact]
+    public void ThePerfLineTakesTheLatestSaneReading()
+    {
+        Assert.Equal(new Perf(60.0, 41.3), Perf.Parse("[perf] avg=30 low1=20\nx\n[perf] avg=59.96 low1=41.26\n"));
+        Assert.Null(Perf.Parse("[perf] avg=1200 low1=40"));
+        Assert.Null(Perf.Parse("[perf] avg=-5 low1=40"));
+        Assert.Null(Perf.Parse("no reading here"));
+    }
+
+    [Fact]
+    public void StatusTurnsMaintenanceOnOnlyWithTrueAndHoldsEveryoneButStaff()
+    {
+        var on = GameStatus.Parse("{\"maintenance\":{\"on\":true,\"message\":\" Back soon \"},\"announcement\":{\"title\":\"T\",\"link\":\"javascript:x\"}}");
+        Assert.Equal(new Maintenance(true, "Back soon"), on.Maintenance);
+        Assert.Null(on.Announcement!.Link);
+        Assert.False(GameStatus.Parse("{\"maintenance\":{\"on\":\"true\"}}").Maintenance.On);
+        Assert.Null(GameStatus.Parse("{\"announcement\":{\"link\":\"https://example.org/\"}}").Announcement);
+
+        Account Player(string extra) => System.Text.Json.JsonSerializer.Deserialize<Account>(
+            "{\"id\":1,\"name\":\"N\",\"discord\":false,\"tester\":true" + extra + "}")!;
+        Assert.True(Account.HeldByMaintenance(on, Player("")));
+        Assert.True(Account.HeldByMaintenance(on, null));
+        Assert.False(Account.HeldByMaintenance(on, Player(",\"role\":\"Staff\"")));
+        Assert.Equal(("TESTER", "OWNER"), (Player("").RoleLabel, Player(",\"role\":\"owner\"").RoleLabel));
+        Assert.False(Account.HeldByMaintenance(GameStatus.Normal, Player("")));
+    }
+}
