@@ -78,6 +78,21 @@ public class LocalStateTests
         File.WriteAllText(log!, "[perf] avg=60 low1=40\n");
         Assert.Equal("[perf] avg=60 low1=40\n", System.Text.Encoding.UTF8.GetString(GameLogs.ReadShared(log!)!));
         Assert.Null(GameLogs.ReadShared(log + ".missing"));
+
+        // The game's crash folders: only one written since the cutoff counts, the newest of those.
+        var company = "Studio-" + Guid.NewGuid().ToString("N");
+        File.WriteAllLines(Path.Combine(dir, "Game_Data", "app.info"), [company, "The Game"]);
+        var crashes = Path.Combine(Path.GetTempPath(), company, "The Game", "Crashes");
+        var old = Directory.CreateDirectory(Path.Combine(crashes, "Crash_old")).FullName;
+        var fresh = Directory.CreateDirectory(Path.Combine(crashes, "Crash_new")).FullName;
+        File.WriteAllText(Path.Combine(fresh, "error.log"), "boom");
+        File.WriteAllBytes(Path.Combine(fresh, "crash.dmp"), [1, 2, 3]);
+        Directory.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddHours(-2));
+        Assert.Equal(fresh, logs.NewestCrashFolder(dir, DateTime.UtcNow.AddHours(-1)));
+        Assert.Null(logs.NewestCrashFolder(dir, DateTime.UtcNow.AddHours(1)));
+        var files = GameLogs.CrashFolderFiles(fresh).OrderBy(f => f.Name).ToList();
+        Assert.Equal([("crash/crash.dmp", false), ("crash/error.log", true)], files.Select(f => (f.Name, f.Text)));
+        Directory.Delete(Path.Combine(Path.GetTempPath(), company), recursive: true);
     }
 
     [Fact]
