@@ -29,11 +29,6 @@ public partial class MainWindow : Window
         try
         {
             await using var stream = await file.OpenReadAsync();
-            if (stream.CanSeek && stream.Length > ReportPictures.MaxInputBytes)
-            {
-                _vm.PictureRefused("That picture is too large to attach.");
-                return;
-            }
             using var copy = new System.IO.MemoryStream();
             await stream.CopyToAsync(copy);
             bytes = copy.ToArray();

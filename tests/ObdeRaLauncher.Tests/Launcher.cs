@@ -22,7 +22,8 @@ public static class Launcher
     internal static MainViewModel Open(Site site, string dataDir, Action<LauncherSettings>? settings = null) =>
         new(Config(site.Origin, site.PublicKey, dataDir, settings));
 
-    internal static LauncherConfig Config(Uri origin, byte[] key, string dataDir, Action<LauncherSettings>? settings = null)
+    internal static LauncherConfig Config(Uri origin, byte[] key, string dataDir, Action<LauncherSettings>? settings = null,
+        string? devScript = null)
     {
         if (!File.Exists(LauncherSettings.PathIn(dataDir)))
         {
@@ -30,7 +31,7 @@ public static class Launcher
             settings?.Invoke(s);
             s.Save(dataDir);
         }
-        return new LauncherConfig { Origin = origin, PublicKey = key, DataDir = dataDir };
+        return new LauncherConfig { Origin = origin, PublicKey = key, DataDir = dataDir, DevScript = devScript };
     }
 
     /// <summary>Runs the dispatcher until <paramref name="done"/> holds.</summary>

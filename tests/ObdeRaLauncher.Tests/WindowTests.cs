@@ -14,8 +14,7 @@ public class WindowTests
 {
     private static MainWindow Window(Site site, string data, string? script = null)
     {
-        var cfg = Config(site.Origin, site.PublicKey, data);
-        cfg = new LauncherConfig { Origin = cfg.Origin, PublicKey = cfg.PublicKey, DataDir = cfg.DataDir, DevScript = script };
+        var cfg = Config(site.Origin, site.PublicKey, data, devScript: script);
         return new MainWindow(new MainViewModel(cfg), cfg);
     }
 

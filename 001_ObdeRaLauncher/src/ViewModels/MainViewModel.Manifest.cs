@@ -165,16 +165,16 @@ public sealed partial class MainViewModel
                     PreloadText = "";
                 }
             }
-            catch (Exception error) when (error is not OperationCanceledException)
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception error)
             {
                 LauncherLog.Warn("Pre-download stopped: " + error.Message);
                 if (_preloadWork == work)
                 {
                     StopPreload();
                 }
-            }
-            catch (OperationCanceledException)
-            {
             }
         }
     }
