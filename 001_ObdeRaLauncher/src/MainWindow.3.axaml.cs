@@ -24,8 +24,13 @@ public partial class MainWindow : Window
     {
         _vm = vm;
         DataContext = vm;
+        WireScreens();
+        // Opened comes again on each Show after a Hide; the start runs once.
+        var started = false;
         Opened += (_, _) =>
         {
+            if (started) return;
+            started = true;
             _ = vm.StartAsync();
             if (!string.IsNullOrWhiteSpace(cfg.DevScript))
             {

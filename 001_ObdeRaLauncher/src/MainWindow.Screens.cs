@@ -17,26 +17,6 @@ namespace ObdeRa.Launcher;
 /// </summary>
 public partial class MainWindow
 {
-    private MainViewModel? _watched;
-    private bool _screensWired;
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        if (!_screensWired)
-        {
-            _screensWired = true;
-            WireScreens();
-        }
-        if (_watched is not null) _watched.PropertyChanged -= OnScreenChanged;
-        _watched = DataContext as MainViewModel;
-        if (_watched is not null)
-        {
-            _watched.PropertyChanged += OnScreenChanged;
-            FillReader();
-        }
-    }
-
     private void WireScreens()
     {
         DisplayModeChips.ItemTemplate = Chips<OptionChoice>("SetDisplayModeCommand");
@@ -52,6 +32,8 @@ public partial class MainWindow
         BugPictureList.ItemTemplate = PictureChipTemplate;
         BugPictureList.ItemsPanel = new FuncTemplate<Panel?>(CreateHorizontalPanel);
         AddHandler(KeyDownEvent, OnScreenKeyDown, RoutingStrategies.Tunnel);
+        _vm.PropertyChanged += OnScreenChanged;
+        FillReader();
     }
 
     private static FuncDataTemplate<T> Chips<T>(string command) where T : class =>
@@ -72,10 +54,7 @@ public partial class MainWindow
 
     private void FillReader()
     {
-        if (_watched is { } vm)
-        {
-            ReaderRenderer.Fill(ReaderHost, vm.ReaderLines, link => vm.OpenSpanLinkCommand.Execute(link));
-        }
+        ReaderRenderer.Fill(ReaderHost, _vm.ReaderLines, link => _vm.OpenSpanLinkCommand.Execute(link));
     }
 
     private void OnScreenKeyDown(object? sender, KeyEventArgs e)

@@ -31,15 +31,16 @@ internal sealed class LaunchPath
 
         // The screens are knowable once the window is open. Reaching for them
         // earlier would reach for a window the platform has not produced yet.
-        if (atLogin)
-        {
-            // Start at login opens minimised.
-            window.WindowState = WindowState.Minimized;
-        }
-
         vm.DesktopSize = () => SizeOf(window.Screens.ScreenFromWindow(window) ?? window.Screens.Primary);
         window.Opened += (_, _) =>
         {
+            // A state set before the window is shown is dropped; only the first opening minimises.
+            if (atLogin)
+            {
+                // Start at login opens minimised.
+                window.WindowState = WindowState.Minimized;
+                atLogin = false;
+            }
             try
             {
                 vm.ScreensKnown(window.Screens.All.Select(SizeOf).OfType<Resolution>());

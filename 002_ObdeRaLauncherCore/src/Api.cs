@@ -232,7 +232,6 @@ public sealed class ApiClient(HttpClient http, Uri origin)
     {
         var request = new HttpRequestMessage(method, new Uri(Origin, path));
         if (token is not null) request.Headers.Authorization = new("Bearer", token);
-        if (DeviceId is not null) request.Headers.Add("X-Device-Id", DeviceId);
         if (json is not null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
         return request;
     }

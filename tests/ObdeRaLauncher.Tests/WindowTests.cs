@@ -1,9 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
+using ObdeRa.Launcher.Core;
 using ObdeRa.Launcher.ViewModels;
 using static ObdeRa.Launcher.Tests.Launcher;
 
@@ -40,9 +44,18 @@ public class WindowTests
         using var site = Site.Start();
         var window = Window(site, TestEnvironment.NewFolder());
         window.Show();
-        await Until(() => ((MainViewModel)window.DataContext!).Phase == Phase.SignedOut);
+        var vm = (MainViewModel)window.DataContext!;
+        await Until(() => vm.Phase == Phase.SignedOut);
         var buttons = window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("win")).ToList();
-        void Click(int i) => buttons[i].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        void Click(int i)
+        {
+            // A real press at the button: an open overlay's scrim must leave the title strip to it.
+            Dispatcher.UIThread.RunJobs();
+            var at = buttons[i].TranslatePoint(new Point(buttons[i].Bounds.Width / 2, buttons[i].Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+        vm.ToggleSettingsCommand.Execute(null);
 
         Click(1);
         Assert.Equal(WindowState.Maximized, window.WindowState);
@@ -54,6 +67,7 @@ public class WindowTests
         window.Closed += (_, _) => closed = true;
         Click(2);
         Assert.True(closed);
+        Assert.True(vm.SettingsOpen);
     }
 
     [AvaloniaFact]
@@ -65,8 +79,10 @@ public class WindowTests
         var window = Window(site, data);
         var vm = (MainViewModel)window.DataContext!;
         LaunchPath.Attach(Application.Current!, new ClassicDesktopStyleApplicationLifetime(), window, vm, atLogin: true);
-        Assert.Equal(WindowState.Minimized, window.WindowState);
+        LauncherLog.Init(data);
+        int Starts() => File.ReadAllLines(LauncherLog.FilePath).Count(l => l.Contains(" started on "));
         window.Show();
+        Assert.Equal(WindowState.Minimized, window.WindowState);
         await Until(() => vm.Phase == Phase.Play);
         window.WindowState = WindowState.Normal;
 
@@ -75,6 +91,15 @@ public class WindowTests
         Assert.Equal(WindowState.Minimized, window.WindowState);
         await Until(() => vm.Phase == Phase.Play);
         Assert.Equal(WindowState.Normal, window.WindowState);
+
+        // Back from the tray: the window opens again, neither minimised nor started again.
+        vm.SetGameStartCommand.Execute(vm.GameStartChoices.Single(c => c.Value == "tray"));
+        vm.PrimaryCommand.Execute(null);
+        await Until(() => vm.Phase == Phase.Playing);
+        Assert.False(window.IsVisible);
+        await Until(() => vm.Phase == Phase.Play && window.IsVisible);
+        Assert.Equal(WindowState.Normal, window.WindowState);
+        Assert.Equal(1, Starts());
         window.Close();
     }
 }
