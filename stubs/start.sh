@@ -10,6 +10,17 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+# Without a display the whole run goes under xvfb-run, so that the display outlives a launcher
+# that restarts into its update.
+if [ -z "${DISPLAY:-}" ]; then
+    if ! command -v xvfb-run >/dev/null; then
+        sudo=""
+        [ "$(id -u)" -eq 0 ] || sudo=sudo
+        $sudo apt-get update && $sudo apt-get install -y xvfb
+    fi
+    exec xvfb-run -a bash stubs/start.sh "$@"
+fi
+
 dll=001_ObdeRaLauncher/bin/Release/net10.0/ObdeRaLauncher.dll
 changed() {
     find 001_ObdeRaLauncher 002_ObdeRaLauncherCore Directory.Build.props \
@@ -43,16 +54,6 @@ origin="$(python3 -c 'import json, sys; print(json.loads(sys.argv[1])["origin"])
 pubkey="$(python3 -c 'import json, sys; print(json.loads(sys.argv[1])["pubkey"])' "$first")"
 echo "Site: $origin (requests logged to $scratch/site.log)"
 
-display=()
-if [ -z "${DISPLAY:-}" ]; then
-    if ! command -v xvfb-run >/dev/null; then
-        sudo=""
-        [ "$(id -u)" -eq 0 ] || sudo=sudo
-        $sudo apt-get update && $sudo apt-get install -y xvfb
-    fi
-    display=(xvfb-run -a)
-fi
-
 # A published launcher in the scratch folder (stubs/launcher-release.sh) runs as its own program.
 launcher=(dotnet "$dll")
 [ -x "$scratch/launcher/ObdeRaLauncher" ] && launcher=("$scratch/launcher/ObdeRaLauncher")
@@ -60,7 +61,9 @@ launcher=(dotnet "$dll")
 status=0
 env OBDERA_DEV_PUBKEY="$pubkey" OBDERA_DEV_BROWSER=fetch \
     XDG_DATA_HOME="$scratch/data" XDG_CONFIG_HOME="$scratch/config" \
-    "${display[@]}" "${launcher[@]}" --api "$origin" "$@" || status=$?
+    "${launcher[@]}" --api "$origin" "$@" || status=$?
+# A launcher that restarted into its update carries the same --api: the site stays up until it closes.
+while pgrep -f -- "--api $origin( |\$)" >/dev/null; do sleep 1; done
 
 echo "Scratch folder: $scratch"
 echo "What the site received: $scratch/site-data/received/"

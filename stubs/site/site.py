@@ -527,7 +527,7 @@ class Handler(BaseHTTPRequestHandler):
 
         def make(n):
             kept = dict(doc, received=iso(now()))
-            extras = [(f"{n}-{name}", data) for name, data in pictures]
+            extras = [(f"{n}-{k}-{name}", data) for k, (name, data) in enumerate(pictures, 1)]
             if images:
                 kept["images"] = [{"name": i.get("name"), "saved": f} for i, (f, _) in zip(images, extras)]
             if log is not None:
