@@ -130,7 +130,7 @@ public static class BundleDelta
             await CopyChecked(Part(partsDir, f.Sha256), Dest(f.Path), f, ct).ConfigureAwait(false);
         foreach (var l in release.Links)
         {
-            if (!ManifestReader.LinkStaysInside(l.Path, l.Target))
+            if (!ManifestReader.LinkStaysInside(l.Path, l.Target, release.Links))
                 throw new IntegrityException("link " + l.Path + " points outside the app");
             // Dest checks the link's own path; LinkStaysInside checks its target.
             File.CreateSymbolicLink(Dest(l.Path), l.Target);

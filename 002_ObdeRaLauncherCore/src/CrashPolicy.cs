@@ -79,8 +79,9 @@ public sealed class CrashInbox(string dataDir)
     public void Save(PendingCrash crash, byte[]? zip)
     {
         // The zip is written before the JSON, so once the JSON exists its logs are already on
-        // disk.
+        // disk; a crash without logs drops the zip of the one it replaces.
         if (zip != null) AppPaths.WriteAtomic(ZipPath(crash.Kind), zip, false);
+        else if (File.Exists(ZipPath(crash.Kind))) File.Delete(ZipPath(crash.Kind));
         AppPaths.WriteAtomic(JsonPath(crash.Kind), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(crash), false);
     }
 

@@ -95,8 +95,10 @@ public sealed class Downloader(HttpClient http, RateLimiter? limiter = null)
     {
         using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
         await using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        await using var file = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, Buffer, useAsync: true);
-        var have = await Copy(body, file, hash, 0, size, onBytes, ct).ConfigureAwait(false);
+        long have;
+        // Closed before Finish, which deletes the file when its checksum does not match.
+        await using (var file = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, Buffer, useAsync: true))
+            have = await Copy(body, file, hash, 0, size, onBytes, ct).ConfigureAwait(false);
         Finish(partPath, hash, have, size, sha256);
     }
 

@@ -69,8 +69,14 @@ public sealed class LoopbackSignIn
             // matches the Connection: close sent back.
             using var client = await listener.AcceptTcpClientAsync(ct).ConfigureAwait(false);
             client.ReceiveTimeout = 5_000;
+            // ReceiveTimeout does not bound async reads, so the read gets its own token: a
+            // connection that stays idle (a browser's speculative one) is dropped unanswered.
+            using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            idle.CancelAfter(client.ReceiveTimeout);
             await using var stream = client.GetStream();
-            var requestLine = await ReadRequestLine(stream, ct).ConfigureAwait(false);
+            string requestLine;
+            try { requestLine = await ReadRequestLine(stream, idle.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
             var parts = requestLine?.Split(' ');
             // A connection that sent nothing reads as null and gets the same 400 as any request
             // that is not a GET.
@@ -80,9 +86,8 @@ public sealed class LoopbackSignIn
                 continue;
             }
             // The request target is only a path and query, so a fixed loopback origin is put in
-            // front just to parse it.
-            var callback = new Uri("http://127.0.0.1" + parts[1]);
-            if (callback.AbsolutePath != "/callback")
+            // front just to parse it; a target that does not parse gets the same 404.
+            if (!Uri.TryCreate("http://127.0.0.1" + parts[1], UriKind.Absolute, out var callback) || callback.AbsolutePath != "/callback")
             {
                 await Respond(stream, 404, Page("Nothing here.", "Return to the launcher."), ct).ConfigureAwait(false);
                 continue;

@@ -193,6 +193,14 @@ namespace ObdeRa.Launcher.Core
                 }
             }
 
+            // A link may lead through another, so each target is checked again with every link in
+            // place.
+            foreach (BundleLink link in links)
+            {
+                if (!LinkStaysInside(link.Path, link.Target, links))
+                    throw new FormatException(where + ": link " + link.Path + " points outside the app");
+            }
+
             // A file under a linked directory is refused, so each file's place comes from its own
             // path and not from where a link points. For example, link "lib" with file "lib/x.so"
             // fails.
@@ -208,15 +216,18 @@ namespace ObdeRa.Launcher.Core
         /// <summary>
         /// Resolves target against the link's own folder and reports whether the result stays below
         /// the root. From "a/b/c", "../d" gives a/d, which passes. From "a/l", ".." gives the root
-        /// itself, which fails.
+        /// itself, which fails. A segment that names one of <paramref name="links"/> goes on from
+        /// where that link points, as it does on disk; like the system, this gives up after 40 links.
         /// </summary>
-        public static bool LinkStaysInside(string linkPath, string target)
+        public static bool LinkStaysInside(string linkPath, string target, IReadOnlyList<BundleLink> links = null)
         {
             if (string.IsNullOrEmpty(target) || target.StartsWith('/') || target.Contains('\0') || target.Contains('\\'))
                 return false;
 
             List<string> parts = linkPath.Split('/').SkipLast(1).ToList();
-            foreach (string segment in target.Split('/'))
+            var segments = new Queue<string>(target.Split('/'));
+            int hops = 0;
+            while (segments.TryDequeue(out string segment))
             {
                 // Empty and "." segments are skipped, so "x//y" and "./y" resolve like "x/y" and
                 // "y".
@@ -233,6 +244,14 @@ namespace ObdeRa.Launcher.Core
                 else
                 {
                     parts.Add(segment);
+                    BundleLink through = links?.FirstOrDefault(link => link.Path == string.Join('/', parts));
+                    if (through != null)
+                    {
+                        if (++hops > 40)
+                            return false;
+                        parts.RemoveAt(parts.Count - 1);
+                        segments = new Queue<string>(through.Target.Split('/').Concat(segments));
+                    }
                 }
             }
             return parts.Count > 0;

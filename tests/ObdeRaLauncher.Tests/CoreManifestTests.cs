@@ -112,6 +112,10 @@ public class CoreManifestTests
         var underLink = Manifest();
         underLink["launchers"]!["linux-x64"]!["files"]!.AsArray().Add(JsonNode.Parse($$"""{"path":"lib/cur/x.so","size":1,"sha256":"{{C}}"}"""));
         Assert.Contains("under a link", Problem(underLink));
+        // "lib/up" leads back to "lib", so three steps through it and three up leave the app on disk.
+        var chained = Manifest();
+        chained["launchers"]!["linux-x64"]!["links"] = JsonNode.Parse("""[{"path":"lib/up","target":"."},{"path":"out","target":"lib/up/up/up/../../.."}]""");
+        Assert.Contains("points outside", Problem(chained));
 
         var badNext = Manifest();
         badNext["next"]!["live_at"] = "soon";

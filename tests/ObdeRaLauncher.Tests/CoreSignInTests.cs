@@ -22,10 +22,13 @@ public class CoreSignInTests
         await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
     });
 
-    /// <summary>Plays the browser: a stranger guessing the port first, then the portal coming back with <paramref name="answer"/>.</summary>
-    private static async Task<(HttpStatusCode Stranger, HttpResponseMessage Portal)> Browse(Uri url, string answer)
+    /// <summary>Plays the browser: a stranger guessing the port first, then the portal coming back with <paramref name="answer"/>;
+    /// a <paramref name="speculative"/> browser first opens a connection it never sends on.</summary>
+    private static async Task<(HttpStatusCode Stranger, HttpResponseMessage Portal)> Browse(Uri url, string answer, bool speculative = false)
     {
         var q = HttpUtility.ParseQueryString(url.Query);
+        using var idle = new System.Net.Sockets.TcpClient();
+        if (speculative) await idle.ConnectAsync(IPAddress.Loopback, int.Parse(q["redirect_port"]!));
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         string callback = $"http://127.0.0.1:{q["redirect_port"]}/callback";
         var stranger = await browser.GetAsync($"{callback}?state=guessed&code=evil");
@@ -42,8 +45,8 @@ public class CoreSignInTests
         Uri? opened = null;
         Task<(HttpStatusCode, HttpResponseMessage)>? browsing = null;
 
-        var session = await new LoopbackSignIn(new ApiClient(http, site.Origin) { DeviceId = "device-1" })
-            .SignInAsync(url => { opened = url; browsing = Task.Run(() => Browse(url, "code=the-code")); }, default);
+        var session = await new LoopbackSignIn(new ApiClient(http, site.Origin) { DeviceId = "device-1" }) { Timeout = TimeSpan.FromSeconds(30) }
+            .SignInAsync(url => { opened = url; browsing = Task.Run(() => Browse(url, "code=the-code", speculative: true)); }, default);
 
         Assert.Equal("tok", session.Token);
         var (stranger, portal) = await browsing!;
