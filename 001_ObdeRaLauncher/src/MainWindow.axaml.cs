@@ -106,7 +106,7 @@ internal sealed class LaunchPath
         try
         {
             string icon = OperatingSystem.IsWindows() ? "app.ico" : "app_icon_256.png";
-            var stream = Avalonia.Platform.AssetLoader.Open(
+            using var stream = Avalonia.Platform.AssetLoader.Open(
                 new Uri($"avares://ObdeRaLauncher/Assets/Art/{icon}"));
 
             var show = new NativeMenuItem("Open ObdeRa");

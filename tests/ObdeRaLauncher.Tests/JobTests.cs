@@ -266,9 +266,21 @@ public class JobTests
         var vm = await Installed(site, data);
         var file = Game(data, "ObdeRa_Data/world.dat");
         var good = File.ReadAllBytes(file);
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            // A file another program holds stops the check on the error page.
+            vm.RepairCommand.Execute(null);
+            await Until(() => vm.Phase == Phase.Error);
+        }
         File.WriteAllBytes(file, new byte[good.Length]);
         vm.RepairCommand.Execute(null);
         await Until(() => vm.Phase == Phase.Play && File.ReadAllBytes(file).SequenceEqual(good));
+
+        // procfs has no free space, so a folder there stands for a full disk: the repair stops on the shortage.
+        vm.InstallDir = "/proc/self/obdera/game";
+        await Until(() => vm.Phase == Phase.Install);
+        vm.RepairCommand.Execute(null);
+        await Until(() => vm.Phase == Phase.Install && vm.InstallPanelOpen);
         vm.RequestClose();
     }
 

@@ -955,13 +955,28 @@ public sealed partial class MainViewModel : Observable
         Title = "Checking every file";
         Detail = "Comparing what is on disk with this version.";
         // The deep plan hashes every file, so it runs on the pool.
-        _plan = await Task.Run(() => Installer.PlanAsync(
-            _manifest.Platforms[Platforms.Current], _manifest.Version, _manifest.Channel,
-            InstallDir, deep: true));
+        try
+        {
+            _plan = await Task.Run(() => Installer.PlanAsync(
+                _manifest.Platforms[Platforms.Current], _manifest.Version, _manifest.Channel,
+                InstallDir, deep: true));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            // TRY AGAIN on the error page checks every file again.
+            _retry = Repair;
+            Fail("The check stopped", error.Message);
+            return;
+        }
         // Download uses this deep plan as it is; it plans again only if the folder has gone.
         if (_plan.ToFetch.Count > 0)
         {
             await Download();
+            // A disk too full to start on leaves the page here, under the shortage.
+            if (Phase == Phase.Loading)
+            {
+                ShowPlan();
+            }
         }
         else
         {
@@ -1015,6 +1030,7 @@ public sealed partial class MainViewModel : Observable
                 Dispatcher.UIThread.Post(() =>
                 {
                     _game = null;
+                    game.Dispose();
                     GameExited(code, started,
                         System.IO.Path.GetFileNameWithoutExtension(state.Exe), installDir, state.Version);
                     AfterGameExit();
