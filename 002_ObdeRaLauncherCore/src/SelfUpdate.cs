@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.IO.Enumeration;
 using System.Reflection;
 using System.Text.Json;
 
@@ -87,7 +88,7 @@ public sealed class SelfUpdate(HttpClient http, Uri origin)
         // What the last apply moved aside is no longer running.
         try
         {
-            foreach (var old in Directory.EnumerateFiles(app, "*.old", SearchOption.AllDirectories)) File.Delete(old);
+            foreach (var old in Entries(app, "*.old")) File.Delete(old);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 
@@ -121,23 +122,23 @@ public sealed class SelfUpdate(HttpClient http, Uri origin)
         var moved = new List<(string From, string To)>();
         try
         {
-            foreach (var staged in Directory.EnumerateFiles(StagedApp, "*", SearchOption.AllDirectories))
+            foreach (var staged in Entries(StagedApp, "*"))
             {
                 var dest = Path.Combine(app, Path.GetRelativePath(StagedApp, staged));
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 // A running program's file can be renamed, not overwritten.
-                if (File.Exists(dest))
+                if (File.Exists(dest) || new FileInfo(dest).LinkTarget != null)
                 {
-                    File.Move(dest, dest + ".old", overwrite: true);
+                    Rename(dest, dest + ".old");
                     moved.Add((dest + ".old", dest));
                 }
-                File.Move(staged, dest);
+                Rename(staged, dest);
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             LauncherLog.Error("The staged launcher could not be put in place; keeping this one", e);
-            foreach (var (from, to) in moved) try { File.Move(from, to, overwrite: true); } catch (IOException) { }
+            foreach (var (from, to) in moved) try { Rename(from, to); } catch (IOException) { }
             return false;
         }
         try { Directory.Delete(Dir, recursive: true); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
@@ -145,6 +146,27 @@ public sealed class SelfUpdate(HttpClient http, Uri origin)
         LauncherLog.Info($"Launcher {version} in place; starting it");
         Start(args);
         return true;
+    }
+
+    /// <summary>
+    /// The files and links under <paramref name="dir"/> that match <paramref name="pattern"/>. A
+    /// link to a folder is one entry and is not gone through, so the files it leads to are listed
+    /// once, where they are.
+    /// </summary>
+    private static IEnumerable<string> Entries(string dir, string pattern) =>
+        new FileSystemEnumerable<string>(dir, (ref FileSystemEntry e) => e.ToFullPath(),
+            new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.None })
+        {
+            ShouldIncludePredicate = (ref FileSystemEntry e) =>
+                (!e.IsDirectory || e.Attributes.HasFlag(FileAttributes.ReparsePoint)) && FileSystemName.MatchesSimpleExpression(pattern, e.FileName),
+            ShouldRecursePredicate = (ref FileSystemEntry e) => !e.Attributes.HasFlag(FileAttributes.ReparsePoint),
+        };
+
+    /// <summary>Renames a file or a link; a link to a folder moves as the link (File.Move takes files only).</summary>
+    private static void Rename(string from, string to)
+    {
+        if (Directory.Exists(from)) Directory.Move(from, to);
+        else File.Move(from, to, overwrite: true);
     }
 
     /// <summary>Starts this launcher's program again with <paramref name="args"/>; the new start applies what is staged.</summary>
