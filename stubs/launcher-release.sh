@@ -15,7 +15,7 @@ scratch="${OBDERA_SCRATCH:?set OBDERA_SCRATCH to the scratch folder stubs/start.
 mkdir -p "$scratch"
 [ -d "$scratch/site-data" ] || cp -a stubs/site/sample "$scratch/site-data"
 
-project=001_ObdeRaLauncher/ObdeRaLauncher.csproj
+project=ObdeRaLauncher/ObdeRaLauncher.csproj
 if [ ! -x "$scratch/launcher/ObdeRaLauncher" ]; then
     dotnet publish "$project" -c Release -o "$scratch/launcher"
 fi

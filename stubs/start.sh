@@ -21,13 +21,13 @@ if [ -z "${DISPLAY:-}" ]; then
     exec xvfb-run -a bash stubs/start.sh "$@"
 fi
 
-dll=001_ObdeRaLauncher/bin/Release/net10.0/ObdeRaLauncher.dll
+dll=ObdeRaLauncher/bin/Release/net10.0/ObdeRaLauncher.dll
 changed() {
-    find 001_ObdeRaLauncher 002_ObdeRaLauncherCore Directory.Build.props \
+    find ObdeRaLauncher ObdeRaLauncherCore Directory.Build.props \
         \( -name bin -o -name obj \) -prune -o -newer "$dll" -type f -print -quit
 }
 if [ ! -f "$dll" ] || [ -n "$(changed)" ]; then
-    dotnet build 001_ObdeRaLauncher/ObdeRaLauncher.csproj -c Release
+    dotnet build ObdeRaLauncher/ObdeRaLauncher.csproj -c Release
 fi
 
 scratch="${OBDERA_SCRATCH:-scratch/run-$(date +%Y%m%d-%H%M%S)}"
