@@ -1,142 +1,108 @@
+namespace ObdeRa.Launcher;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Platform.Storage;
-using ObdeRa.Launcher.Core;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
 using ObdeRa.Launcher.ViewModels;
 
-namespace ObdeRa.Launcher;
-
-/// <summary>
-/// The ends of the application's own lifetime — showing or hiding the window,
-/// quitting — and the away-while-the-game-runs contract between them (the
-/// launcher goes away while the game runs and comes back when it exits).
-/// </summary>
-internal sealed class LaunchPath
+public partial class MainWindow : Window
 {
-    private readonly IClassicDesktopStyleApplicationLifetime _desktop;
-    private readonly Window _window;
-    private bool _awayForGame;
+    private bool _resizing = false;
+    private Point _resizeStartPos;
+    private double _startWidth;
+    private double _startHeight;
 
-    private LaunchPath(IClassicDesktopStyleApplicationLifetime desktop, Window window)
+    private readonly MainViewModel _vm = null!;
+
+    public MainWindow()
     {
-        _desktop = desktop;
-        _window = window;
+        InitializeComponent();
     }
 
-    public static void Attach(Application app, IClassicDesktopStyleApplicationLifetime desktop,
-                              Window window, MainViewModel vm, bool atLogin)
+    public MainWindow(MainViewModel vm, LauncherConfig cfg) : this()
     {
-        var path = new LaunchPath(desktop, window);
-
-        // The screens are knowable once the window is open. Reaching for them
-        // earlier would reach for a window the platform has not produced yet.
-        vm.DesktopSize = () => SizeOf(window.Screens.ScreenFromWindow(window) ?? window.Screens.Primary);
-        window.Opened += (_, _) =>
+        _vm = vm;
+        DataContext = vm;
+        WireScreens();
+        // Opened comes again on each Show after a Hide; the start runs once.
+        var started = false;
+        Opened += (_, _) =>
         {
-            // A state set before the window is shown is dropped; only the first opening minimises.
-            if (atLogin)
+            if (started) return;
+            started = true;
+            _ = vm.StartAsync();
+            if (!string.IsNullOrWhiteSpace(cfg.DevScript))
             {
-                // Start at login opens minimised.
-                window.WindowState = WindowState.Minimized;
-                atLogin = false;
-            }
-            try
-            {
-                vm.ScreensKnown(window.Screens.All.Select(SizeOf).OfType<Resolution>());
-            }
-            catch (Exception e)
-            {
-                LauncherLog.Warn($"Could not read the screens: {e.Message}");
+                _ = DevScript.Run(this, vm, cfg.DevScript);
             }
         };
+        Activated += (_, _) => vm.WindowActivated();
+        Deactivated += (_, _) => vm.WindowDeactivated();
+    }
 
-        vm.GameStarted += path.GameStarted;
-        vm.GameEnded += path.GameEnded;
+    /// <summary>The window as it looks now, saved as a PNG.</summary>
+    public void Capture(string path)
+    {
+        using var bitmap = new RenderTargetBitmap(new PixelSize(
+            Math.Max(1, (int)Math.Ceiling(Bounds.Width)), Math.Max(1, (int)Math.Ceiling(Bounds.Height))));
+        bitmap.Render(this);
+        bitmap.Save(path);
+    }
 
-        path.AddTray(app, vm);
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
+    {
+        base.OnPointerPressed(e);
+        var pt = e.GetPosition(this);
 
-        // A second open from the desktop comes back to this one.
-        if (app.TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatable)
+        // A press in the bottom-right 15-pixel square starts a manual resize; the return keeps it
+        // from also starting a move.
+        if (pt.X > Bounds.Width - 15 && pt.Y > Bounds.Height - 15)
         {
-            activatable.Activated += (_, e) =>
+            _resizing = true;
+            _resizeStartPos = e.GetPosition(this);
+            _startWidth = Width;
+            _startHeight = Height;
+            // Capture keeps move and release events arriving once the pointer leaves the window.
+            e.Pointer.Capture(this);
+            return;
+        }
+
+        if (pt.X > 10 && pt.X < Bounds.Width - 10 && pt.Y > 10 && pt.Y < 86)
+            BeginMoveDrag(e);
+    }
+
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+        if (_resizing)
+        {
+            var currPos = e.GetPosition(this);
+            var newWidth = _startWidth + (currPos.X - _resizeStartPos.X);
+            var newHeight = _startHeight + (currPos.Y - _resizeStartPos.Y);
+            // Both sizes must pass the limits or neither changes: 1400 wide dragged 900 left gives
+            // 500, so the step is skipped.
+            if (newWidth > 600 && newHeight > 400)
             {
-                if (e.Kind == ActivationKind.Reopen) path.ShowWindow();
-            };
+                Width = newWidth;
+                Height = newHeight;
+            }
         }
     }
 
-    private static Resolution? SizeOf(Avalonia.Platform.Screen? s) =>
-        s is null || s.Bounds.Width <= 0 || s.Bounds.Height <= 0
-            ? null : new Resolution(s.Bounds.Width, s.Bounds.Height);
-
-    private void GameStarted(string action)
+    protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
-        switch (action)
+        base.OnPointerReleased(e);
+        if (_resizing)
         {
-            case "minimise":
-                _window.WindowState = WindowState.Minimized;
-                _awayForGame = true;
-                break;
-            case "tray":
-                _window.Hide();
-                _awayForGame = true;
-                break;
-            default:
-                break;
+            _resizing = false;
+            e.Pointer.Capture(null);
         }
     }
 
-    private void GameEnded()
+    protected override void OnClosed(System.EventArgs e)
     {
-        if (!_awayForGame) return;
-        _awayForGame = false;
-        ShowWindow();
-    }
-
-    private void ShowWindow()
-    {
-        _window.Show();
-        if (_window.WindowState == WindowState.Minimized) _window.WindowState = WindowState.Normal;
-        _window.Activate();
-    }
-
-    private void AddTray(Application app, MainViewModel vm)
-    {
-        try
-        {
-            string icon = OperatingSystem.IsWindows() ? "app.ico" : "app_icon_256.png";
-            using var stream = Avalonia.Platform.AssetLoader.Open(
-                new Uri($"avares://ObdeRaLauncher/Assets/Art/{icon}"));
-
-            var show = new NativeMenuItem("Open ObdeRa");
-            show.Click += (_, _) => ShowWindow();
-
-            var play = new NativeMenuItem("Play");
-            play.Click += (_, _) => { ShowWindow(); vm.PlayFromTray(); };
-
-            var quit = new NativeMenuItem("Quit");
-            quit.Click += (_, _) => _desktop.Shutdown();
-
-            var menu = new NativeMenu();
-            menu.Items.Add(show);
-            menu.Items.Add(play);
-            menu.Items.Add(new NativeMenuItemSeparator());
-            menu.Items.Add(quit);
-
-            var tray = new TrayIcon
-            {
-                Icon = new WindowIcon(stream),
-                ToolTipText = "Heavenbound: The ObdeRa",
-                Menu = menu,
-                IsVisible = true,
-            };
-            tray.Clicked += (_, _) => ShowWindow();
-            TrayIcon.SetIcons(app, new TrayIcons { tray });
-        }
-        catch (Exception e)
-        {
-            LauncherLog.Warn($"No tray icon: {e.Message}");
-        }
+        base.OnClosed(e);
+        (DataContext as MainViewModel)?.RequestClose();
     }
 }
