@@ -57,7 +57,7 @@ public sealed record BugReport(
             j.WriteStartArray("images");
             // The cap is applied again here because Pictures can be set through the constructor
             // without WithPictures.
-            foreach (var p in Pictures.Take(3))
+            foreach (var p in Pictures.Take(ReportPictures.MaxCount))
             {
                 j.WriteStartObject();
                 j.WriteString("name", p.Name);
@@ -82,7 +82,7 @@ public sealed record BugReport(
 
     /// <summary>The same report with up to three pictures attached.</summary>
     public BugReport WithPictures(IEnumerable<ReportPicture> pictures) =>
-        this with { Pictures = pictures.Take(3).ToList() };
+        this with { Pictures = pictures.Take(ReportPictures.MaxCount).ToList() };
 
     /// <summary>The same report with the logs archive attached, base64-encoded.</summary>
     public BugReport WithLogs(string name, byte[] zip) =>

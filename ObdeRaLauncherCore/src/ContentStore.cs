@@ -2,17 +2,17 @@ using System.Security.Cryptography;
 
 namespace ObdeRa.Launcher.Core;
 
-/// The shared content-address store: one copy of every file, anywhere (design-content-store.md).
+/// The shared content-address store: one copy of every file, anywhere.
 /// It lives beside every standard install as a HIDDEN child of the wrapper directory — standard
 /// installs are self-contained, so the wrapper holds nothing else, and a dot-directory is invisible
-/// to the player (§2). Every install into one wrapper shares it; the custom single-directory layout
+/// to the player. Every install into one wrapper shares it; the custom single-directory layout
 /// has no wrapper and no store, so it just copies as before.
 /// Reads trust the NAME only while the size agrees — a size mismatch can only mean truncation.
 /// Claiming re-hashes nothing either.
 public static class ContentStore
 {
-    /// The store of the install's wrapper (design-layout §2).
-    public static string Dir(string installDir) => Path.Combine(installDir, ".obdera", "store");
+    /// The store of the install's wrapper.
+    public static string Dir(string installDir) => Path.Combine(installDir, Installer.StateFolder, "store");
 
     /// Path never escapes the store — the name is validated first, so a manifest cannot ship "../".
     public static string PathOf(string installDir, string sha256)
@@ -36,7 +36,7 @@ public static class ContentStore
     }
 
     /// A move, not a copy, and not a copy dressed as one: standard installs are self-contained
-    /// (design-layout §2) and the wrapper just filled its disk downloading what was already here.
+    /// and the wrapper just filled its disk downloading what was already here.
     ///
     /// The move overwrites whatever may already sit at the staging destination.
     public static int Claim(InstallPlan plan)
@@ -47,7 +47,7 @@ public static class ContentStore
         int claimed = 0;
         // Duplicates of one content share a single store file, so only the first of each group can
         // be moved.
-        foreach (var g in plan.ToFetch.GroupBy(f => f.Sha256))      // one move per distinct name (§7)
+        foreach (var g in plan.ToFetch.GroupBy(f => f.Sha256))      // one move per distinct name
         {
             var f = g.First();          // sizes agree by construction: the NAME identifies the content
             if (!Has(plan.InstallDir, f.Sha256, f.Size)) continue;  // invalid or not here: the fetch covers it
@@ -64,7 +64,7 @@ public static class ContentStore
         return claimed;
     }
 
-    /// The prune (design-content-store §5): everything under the store that is not named by `keep`
+    /// The prune: everything under the store that is not named by `keep`
     /// — a `.part` counts under its content's name — is deleted.
     /// An entry that cannot be deleted is KEPT: an inaccessible file proves nothing about being
     /// unwanted.

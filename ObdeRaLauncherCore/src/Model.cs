@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace ObdeRa.Launcher.Core;
 
-/// <summary>What the console remembers between runs.</summary>
+/// <summary>What the launcher remembers between runs.</summary>
 public sealed class LauncherSettings
 {
     /// <summary>One of <see cref="DisplayModes"/>.</summary>
@@ -14,11 +14,11 @@ public sealed class LauncherSettings
     [JsonPropertyName("on_game_start")] public string OnGameStart { get; set; } = GameStartActions.Minimise;
     /// <summary>Where the game lives. Defaults to <see cref="AppPaths.DefaultInstallDir"/>.</summary>
     [JsonPropertyName("install_dir")] public string InstallDir { get; set; } = AppPaths.DefaultInstallDir;
-    /// <summary>Which game to follow: "live" or "preview".</summary>
+    /// <summary>Which game to follow: "live" or "test".</summary>
     [JsonPropertyName("channel")] public string Channel { get; set; } = "live";
     /// <summary>Low-spec mode, passed on to the game.</summary>
     [JsonPropertyName("low_spec")] public bool LowSpec { get; set; }
-    /// <summary>"ask" every time there is a crash report to send, or "never".</summary>
+    /// <summary>"ask" every time there is a crash report to send, or "always".</summary>
     [JsonPropertyName("crash_reports")] public string CrashReports { get; set; } = "ask";
     /// <summary>Download updates while idle.</summary>
     [JsonPropertyName("predownload")] public bool Predownload { get; set; } = true;
@@ -101,7 +101,7 @@ public sealed class FileRecord
     [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
 }
 
-/// <summary>What the console knows about the installed build, kept next to the game.</summary>
+/// <summary>What the launcher knows about the installed build, kept next to the game.</summary>
 public sealed class InstallState
 {
     [JsonPropertyName("version")] public string Version { get; set; } = "";

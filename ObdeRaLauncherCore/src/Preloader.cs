@@ -84,7 +84,7 @@ public sealed class Preloader
             need += Math.Max(0, f.Size - have);
         }
         // Example: 1,000,000 bytes still needed requires 1,100,000 free. Zero stays zero.
-        long required = need == 0 ? 0 : (long)Math.Ceiling(need * 1.1);
+        long required = need == 0 ? 0 : (long)Math.Ceiling(need * (1 + DiskSpace.Margin));
         return new SpaceCheck(required, (free ?? DiskSpace.FreeOnDrive)(plan.InstallDir));
     }
 

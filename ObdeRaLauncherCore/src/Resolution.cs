@@ -20,7 +20,7 @@ public static class DisplayModes
     public static string Clean(string mode) => All.Contains(mode) ? mode : Borderless;
 }
 
-/// <summary>What the console does when the game starts. Saved as a word like <see cref="DisplayModes"/>.</summary>
+/// <summary>What the launcher does when the game starts. Saved as a word like <see cref="DisplayModes"/>.</summary>
 public static class GameStartActions
 {
     public const string Keep = "keep";
@@ -92,7 +92,7 @@ public readonly record struct Resolution(int Width, int Height)
     ];
 }
 
-/// <summary>The console's own command-line arguments for the game: display mode, screen size and low-spec mode.</summary>
+/// <summary>The launcher's own command-line arguments for the game: display mode, screen size and low-spec mode.</summary>
 public static class GameArgs
 {
     public static IReadOnlyList<string> Build(string mode, string resolution, bool lowSpec, Resolution? desktop)
@@ -114,8 +114,8 @@ public static class GameArgs
         }
 
         // A chosen size wins; otherwise the desktop's size, except in a window, where the game picks its own.
-        var size = ObdeRa.Launcher.Core.Resolution.Parse(resolution)
-                   ?? (mode == DisplayModes.Windowed ? null as ObdeRa.Launcher.Core.Resolution? : desktop);
+        var size = Resolution.Parse(resolution)
+                   ?? (mode == DisplayModes.Windowed ? null : desktop);
         if (size is { } s)
         {
             args.AddRange(["-screen-width", s.Width.ToString(CultureInfo.InvariantCulture),

@@ -77,7 +77,7 @@ namespace ObdeRa.Launcher.Core
 
             // Outside that case, the stage is optional and set only when a release exists,
             // self-update is allowed and the release is newer.
-            LauncherRelease stage = release != null & canSelfUpdate && Versions.Compare(release.Version, current) > 0 ? release : null;
+            LauncherRelease stage = release != null && canSelfUpdate && Versions.Compare(release.Version, current) > 0 ? release : null;
             LauncherOutcome outcome = m.Platforms.Count == 0
                 ? LauncherOutcome.NoBuilds
                 : !m.Platforms.ContainsKey(platform)
