@@ -74,11 +74,11 @@ internal sealed class LaunchPath
     {
         switch (action)
         {
-            case "minimise":
+            case GameStartActions.Minimise:
                 _window.WindowState = WindowState.Minimized;
                 _awayForGame = true;
                 break;
-            case "tray":
+            case GameStartActions.Tray:
                 _window.Hide();
                 _awayForGame = true;
                 break;

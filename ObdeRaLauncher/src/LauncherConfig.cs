@@ -3,7 +3,7 @@ using ObdeRa.Launcher.Core;
 namespace ObdeRa.Launcher;
 
 /// <summary>
-/// How the rebuilt launcher is pointed at a server — a build-time contract,
+/// How the launcher is pointed at a server — a build-time contract,
 /// not something a player edits. Only a loopback origin may carry the dev key,
 /// so a stray variable cannot downgrade a shipped build's trust.
 /// </summary>
@@ -39,7 +39,7 @@ public sealed class LauncherConfig
             uri = new Uri("https://launcher-api.example/");
         }
 
-        var key = ManifestSignature.ReadKey("8CbQ8LdQ1Y0BfJr1GmRr5xGNrJmSgR5q6s6++UvjJTY=");
+        var key = ManifestSignature.ReadKey(ManifestSignature.ReleasePublicKey);
         if (Environment.GetEnvironmentVariable("OBDERA_DEV_PUBKEY") is { } dev
             && !string.IsNullOrWhiteSpace(dev)
             && uri.IsLoopback)

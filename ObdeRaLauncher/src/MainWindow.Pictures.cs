@@ -88,10 +88,10 @@ public partial class MainWindow : Window
             {
                 // Empty or non-byte data skips to the next DIB format.
                 if (await clipboard.GetDataAsync(format) is not byte[] dib || dib.Length == 0) continue;
-                var png = ReportPictures.BmpFromDib(dib);
+                var bmp = ReportPictures.BmpFromDib(dib);
                 // Null means the conversion failed; the next DIB format is tried.
-                if (png is null) continue;
-                await _vm.AddPicture(png, "pasted");
+                if (bmp is null) continue;
+                await _vm.AddPicture(bmp, "pasted");
                 return;
             }
 

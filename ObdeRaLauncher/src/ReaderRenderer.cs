@@ -120,7 +120,7 @@ public static class ReaderRenderer
         Control marker;
         // Only this exact marker is drawn as a rotated square. Any other marker text is shown as a
         // glyph.
-        if (line.Marker == "◆")
+        if (line.Marker == ReaderLine.Lozenge)
         {
             // A small gold diamond at the point of the bullet.
             marker = new Rectangle

@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : Observable
     private bool _launcherStaged;
     private string? _stagingVersion;
     private string? _lastManifestJson;
-    private readonly RefreshSchedule _schedule = new(null);
+    private readonly RefreshSchedule _schedule = new();
     private readonly DispatcherTimer _refreshTimer;
 
     public MainViewModel(LauncherConfig config)
@@ -920,9 +920,9 @@ public sealed partial class MainViewModel : Observable
 
     public IReadOnlyList<OptionChoice> DisplayModeChoices { get; } =
     [
-        new("Fullscreen", "fullscreen"),
-        new("Borderless", "borderless"),
-        new("Windowed", "windowed"),
+        new("Fullscreen", DisplayModes.Fullscreen),
+        new("Borderless", DisplayModes.Borderless),
+        new("Windowed", DisplayModes.Windowed),
     ];
 
     private IReadOnlyList<OptionChoice> _resolutionChoices = [];
@@ -936,9 +936,9 @@ public sealed partial class MainViewModel : Observable
 
     public IReadOnlyList<OptionChoice> GameStartChoices { get; } =
     [
-        new("Keep open", "keep"),
-        new("Minimise", "minimise"),
-        new(OperatingSystem.IsMacOS() ? "Hide to menu bar" : "Close to tray", "tray"),
+        new("Keep open", GameStartActions.Keep),
+        new("Minimise", GameStartActions.Minimise),
+        new(OperatingSystem.IsMacOS() ? "Hide to menu bar" : "Close to tray", GameStartActions.Tray),
     ];
 
     // --- Repair and play -------------------------------------------------
@@ -1454,7 +1454,7 @@ public sealed partial class MainViewModel : Observable
     }
 
     private SpaceCheck? _space;
-    public string SpaceText => _space is null ? "" : _space.Enough ? _space.Summary : _space.Shortage!;
+    public string SpaceText => _space is null ? "" : _space.Enough ? _space.Summary : _space.Shortage;
     public bool SpaceShort => _space is not null && !_space.Enough;
 
     // The install button only offers itself when there is room: a full drive never opens a
@@ -1722,7 +1722,7 @@ public sealed partial class MainViewModel : Observable
                 // The game's log is read after a short wait, once it has had time to settle.
                 await Task.Delay(TimeSpan.FromSeconds(2));
                 var perf = Perf.FromLog(GameLogs.ForThisComputer().PlayerLog(installDir), startedUtc);
-                _statsQueue.Add(PlaySession.For(id, gameVersion, startedUtc, ended, code, perf, null, null),
+                _statsQueue.Add(PlaySession.For(id, gameVersion, startedUtc, ended, code, perf),
                     DateTime.UtcNow);
                 await FlushStats();
             }
@@ -1772,11 +1772,11 @@ public sealed partial class MainViewModel : Observable
         OpenArtCommand = new Command(OpenArt, () => _art?.Link is not null);
 
         // The last picture and its title, straight away: offline the preview survives with them.
-        if (_artCache.Load() is { } saved && Decode(File.ReadAllBytes(saved.Item2)) is { } image)
+        if (_artCache.Load() is { } saved && Decode(File.ReadAllBytes(saved.ImagePath)) is { } image)
         {
-            // The cached art is read synchronously in the constructor: Item1 holds its details and
-            // Item2 the image file. A picture that does not decode leaves none.
-            _art = saved.Item1;
+            // The cached art is read synchronously in the constructor: Art holds its details and
+            // ImagePath the image file. A picture that does not decode leaves none.
+            _art = saved.Art;
             _artImage = image;
         }
 
@@ -1893,7 +1893,7 @@ public sealed partial class MainViewModel : Observable
                 if (_artCache.Load() is { } saved)
                 {
                     // The cached bytes are saved again under the new details.
-                    _artCache.Save(art, await File.ReadAllBytesAsync(saved.Item2));
+                    _artCache.Save(art, await File.ReadAllBytesAsync(saved.ImagePath));
                 }
                 Dispatcher.UIThread.Post(() => SetArt(art, _artImage));
                 return;
@@ -2170,7 +2170,7 @@ public sealed partial class MainViewModel : Observable
         {
             sizes.Insert(0, saved);
         }
-        var choices = new List<OptionChoice> { new("Desktop", "desktop") };
+        var choices = new List<OptionChoice> { new("Desktop", Core.Resolution.Desktop) };
         choices.AddRange(sizes.Select(s => new OptionChoice(s.Label, s.ToString())));
         Mark(choices, ResolutionValue);
         ResolutionChoices = choices;
@@ -2179,11 +2179,11 @@ public sealed partial class MainViewModel : Observable
     public string ResolutionValue
     {
         // A saved value that does not parse reads as "desktop".
-        get => Core.Resolution.Parse(_settings.Resolution)?.ToString() ?? "desktop";
+        get => Core.Resolution.Parse(_settings.Resolution)?.ToString() ?? Core.Resolution.Desktop;
         set
         {
             // Whatever was offered or typed, only a well-formed size (or "desktop") is kept.
-            var clean = Core.Resolution.Parse(value)?.ToString() ?? "desktop";
+            var clean = Core.Resolution.Parse(value)?.ToString() ?? Core.Resolution.Desktop;
             // The comparison is with the stored text, so a saved value written another way is
             // rewritten once in the clean form.
             if (_settings.Resolution == clean)
@@ -2198,9 +2198,9 @@ public sealed partial class MainViewModel : Observable
         }
     }
 
-    public string ResolutionNote => ResolutionValue != "desktop"
+    public string ResolutionNote => ResolutionValue != Core.Resolution.Desktop
         ? "The game opens at this size."
-        : (DisplayMode == "windowed"
+        : (DisplayMode == DisplayModes.Windowed
             ? "Desktop leaves the window's size to the game."
             : "Desktop matches the screen the launcher is on.");
 
@@ -2394,7 +2394,7 @@ public sealed partial class MainViewModel : Observable
     /// After trimming, the title needs at least 3 characters and the description at least 5, and no
     /// picture may still be encoding. "Ab" fails; "Abc" passes.
     /// </summary>
-    public bool CanSendBug => BugTitle.Trim().Length >= 3 && BugWhat.Trim().Length >= 5
+    public bool CanSendBug => BugTitle.Trim().Length >= BugReport.TitleMin && BugWhat.Trim().Length >= BugReport.WhatMin
                               && ReportStage == ReportStage.Form && _picturesBusy == 0;
 
     // --- Pictures --------------------------------------------------------
@@ -2402,7 +2402,7 @@ public sealed partial class MainViewModel : Observable
 
     // The cap counts an addition still decoding, so two files landing together cannot push the
     // tray past three.
-    public bool CanAddPicture => BugPictures.Count + _picturesBusy < 3;
+    public bool CanAddPicture => BugPictures.Count + _picturesBusy < ReportPictures.MaxCount;
     public bool HasBugPictures => BugPictures.Count > 0;
     public ObservableCollection<PictureThumb> BugPictures { get; } = [];
 
@@ -2491,7 +2491,7 @@ public sealed partial class MainViewModel : Observable
         get => CrashPolicy.AlwaysSend(_settings);
         set
         {
-            var mode = value ? "always" : "ask";
+            var mode = value ? CrashPolicy.Always : CrashPolicy.Ask;
             if (_settings.CrashReports == mode)
             {
                 return;
@@ -2696,7 +2696,7 @@ public sealed partial class MainViewModel : Observable
             files.Add(new ReportFile("Player.log", recent, true));
         }
         // The whole bundle is capped at 2,000,000 bytes.
-        return ReportBundle.Zip(files, maxBytes: 2_000_000);
+        return ReportBundle.Zip(files, maxBytes: ReportBundle.MaxBytes);
     }
 
     // --- Crash reporting -------------------------------------------------
@@ -2756,7 +2756,7 @@ public sealed partial class MainViewModel : Observable
                     mine.Add(new ReportFile("crash/" + Path.GetFileName(diag), report, true));
                 }
                 mine.Add(new ReportFile("launcher.log", LauncherLog.ReadAll(), true));
-                var zip = ReportBundle.Zip(mine, maxBytes: 2_000_000);
+                var zip = ReportBundle.Zip(mine, maxBytes: ReportBundle.MaxBytes);
                 _inbox.Save(
                     new PendingCrash
                     {
@@ -2864,7 +2864,7 @@ public sealed partial class MainViewModel : Observable
         // A launcher crash is stashed without a zip, so its report carries the launcher log as it
         // is now, capped at 2,000,000 bytes like the others.
         var zip = _inbox.LoadZip(kind)
-            ?? ReportBundle.Zip([new ReportFile("launcher.log", LauncherLog.ReadAll(), true)], maxBytes: 2_000_000);
+            ?? ReportBundle.Zip([new ReportFile("launcher.log", LauncherLog.ReadAll(), true)], maxBytes: ReportBundle.MaxBytes);
         // The game version comes from the stash; when that is empty, the version installed now is
         // used.
         var report = new BugReport(pending.Title, pending.WhatHappened, "",
@@ -2939,7 +2939,7 @@ public sealed partial class MainViewModel : Observable
                 {
                     Kind = "launcher",
                     Version = SelfUpdate.CurrentVersion,
-                    Detail = PathScrub.Scrub(detail, null), // never write a path into the stashed report
+                    Detail = PathScrub.Scrub(detail), // never write a path into the stashed report
                 }, null);
         }
         catch (Exception)
