@@ -52,14 +52,13 @@ public static class ReaderRenderer
                 // The border takes the child's top margin and then zeroes the child's own, so the
                 // gap is not applied twice. The left offset is 18 per indent level past the first:
                 // indent 1 gives 0, indent 3 gives 36.
-                var mark = new Border
+                item = new Border
                 {
                     BorderBrush = Gold, BorderThickness = new Thickness(2, 0, 0, 0),
                     Padding = new Thickness(20, 2, 0, 2),
                     Margin = new Thickness(18 * (line.Indent - 1), item.Margin.Top, 0, 0),
                     Child = Reset(item)
                 };
-                item = mark;
             }
             host.Children.Add(item);
             before = line;

@@ -70,8 +70,7 @@ public static class LauncherLog
             var all = new List<byte>();
             // Archive first keeps the bytes in time order; a missing file adds nothing, and before
             // Init or with neither file present the result is empty.
-            var paths = new[] { PreviousPath, _path };
-            foreach (var path in paths)
+            foreach (var path in new[] { PreviousPath, _path })
             {
                 try { if (path != null && File.Exists(path)) all.AddRange(File.ReadAllBytes(path)); }
                 catch (Exception) { }

@@ -728,8 +728,7 @@ public sealed partial class MainViewModel : Observable
         }
 
         // This is a quick plan (deep: false); checking every file's hash is left to Repair.
-        var plan = await Installer.PlanAsync(platform, manifest.Version, manifest.Channel, InstallDir, deep: false);
-        _plan = plan;
+        _plan = await Installer.PlanAsync(platform, manifest.Version, manifest.Channel, InstallDir, deep: false);
         ShowPlan();
     }
 
