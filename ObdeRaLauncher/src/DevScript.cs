@@ -84,7 +84,7 @@ internal static class DevScript
                     break;
 
                 case "primary":
-                    vm.DevPrimary();
+                    _ = vm.DevPrimary();
                     break;
 
                 case "settings":

@@ -636,9 +636,9 @@ public sealed partial class MainViewModel : Observable
         LauncherLog.Info($"Launcher {SelfUpdate.CurrentVersion} started on {Platforms.Current}");
         OfferCrash();
         StartStats();
-        LoadNews();
-        PollStatus();
-        PollLive();
+        _ = LoadNews();
+        _ = PollStatus();
+        _ = PollLive();
         _refreshTimer.Start();
         await Refresh();
         if (_session is not null)
