@@ -2695,7 +2695,7 @@ public sealed partial class MainViewModel : Observable
             files.Add(new ReportFile("Player.log", recent, true));
         }
         // The whole bundle is capped at 2,000,000 bytes.
-        return ReportBundle.Zip(files, maxBytes: ReportBundle.MaxBytes);
+        return ReportBundle.Zip(files);
     }
 
     // --- Crash reporting -------------------------------------------------
@@ -2755,7 +2755,7 @@ public sealed partial class MainViewModel : Observable
                     mine.Add(new ReportFile("crash/" + Path.GetFileName(diag), report, true));
                 }
                 mine.Add(new ReportFile("launcher.log", LauncherLog.ReadAll(), true));
-                var zip = ReportBundle.Zip(mine, maxBytes: ReportBundle.MaxBytes);
+                var zip = ReportBundle.Zip(mine);
                 _inbox.Save(
                     new PendingCrash
                     {
@@ -2863,7 +2863,7 @@ public sealed partial class MainViewModel : Observable
         // A launcher crash is stashed without a zip, so its report carries the launcher log as it
         // is now, capped at 2,000,000 bytes like the others.
         var zip = _inbox.LoadZip(kind)
-            ?? ReportBundle.Zip([new ReportFile("launcher.log", LauncherLog.ReadAll(), true)], maxBytes: ReportBundle.MaxBytes);
+            ?? ReportBundle.Zip([new ReportFile("launcher.log", LauncherLog.ReadAll(), true)]);
         // The game version comes from the stash; when that is empty, the version installed now is
         // used.
         var report = new BugReport(pending.Title, pending.WhatHappened, "",
